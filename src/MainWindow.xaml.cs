@@ -16,8 +16,8 @@ namespace launcher2_updater {
     /// Interaction logic for MainWindow.xaml.
     /// </summary>
     public partial class MainWindow : Window {
-        private const string LauncherExeUrl = "http://legion-gta.example/launcher/LEGION%20GTA.exe";
-        private const string UpdaterExeUrl = "http://legion-gta.example/launcher/updater.exe";
+        private const string LauncherExeUrl = "https://legion-gta.example/launcher/LEGION%20GTA.exe";
+        private const string UpdaterExeUrl = "https://legion-gta.example/launcher/updater.exe";
         private const string UserAgent = "LEGION-GTA Launcher updater";
 
         private void SetUpdateError(string stage, string filePath, string details) {
@@ -342,7 +342,13 @@ namespace launcher2_updater {
             string updaterTempPath = Path.Combine(downloadedDirectory, "updater.exe.tmp");
             lastUpdateError = string.Empty;
 
-            Directory.CreateDirectory(downloadedDirectory);
+            try {
+                Directory.CreateDirectory(downloadedDirectory);
+            }
+            catch (Exception ex) {
+                SetUpdateError("Оновлення файлів лаунчера", downloadedDirectory, ex.Message);
+                return false;
+            }
 
             for (int attempt = 1; attempt <= 3; attempt++) {
                 try {
@@ -410,8 +416,9 @@ namespace launcher2_updater {
                 response.EnsureSuccessStatusCode();
 
                 using (Stream source = await response.Content.ReadAsStreamAsync())
-                using (FileStream destination = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None)) {
-                    await source.CopyToAsync(destination);
+                using (FileStream destination = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                using (cts.Token.Register(source.Dispose)) {
+                    await source.CopyToAsync(destination, 81920, cts.Token);
                 }
             }
         }
