@@ -502,12 +502,12 @@ namespace launcher2_updater {
 
                 for (int i = 0; i <= frames; i++) {
                     double t = (double)i / frames;
-                    double visible = 128.0 * t;
+                    double visible = progress * t;
                     LogoColoredMask.Height = visible;
                     await Task.Delay(delay);
                 }
 
-                LogoColoredMask.Height = 128.0;
+                LogoColoredMask.Height = progress;
 
                 Log("Logo animation completed.");
                 StartLauncherAndWatch();
