@@ -142,7 +142,7 @@ namespace launcher2_updater {
                     AnimateProgressTo(128, 2200);
                 });
 
-                // Fallback: якщо анімація не сходила — торкнемось запустовзагрузки пізніше.
+                // Fallback: якщо анімація не спрацює — запустимо лаунчер пізніше.
                 StartLauncherAfterDelayAsync(4500);
             }
             catch (Exception exception) {
@@ -298,7 +298,7 @@ namespace launcher2_updater {
             LogoColored.Visibility = Visibility.Visible;
             LogoColored.Opacity = 1.0;
 
-            // Початкове стан логотипу
+            // Початковий стан логотипу
             LogoColoredMask.Height = 0.0;
         }
 
