@@ -1,5 +1,4 @@
 using System.Windows;
-using launcher2_updater;
 
 namespace launcher2_updater {
     public sealed class App : Application {
